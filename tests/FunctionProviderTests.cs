@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using SampleFunction;
 using Welbetor.IA.AdvanceFunction.Interfaces.BL;
 using Welbetor.IA.FunctionProvider;
 using Xunit;
@@ -80,6 +81,17 @@ namespace FunctionProviderTests
             }, provider.GetAdvanceFunctionInfos(true).FunctionItems.Select(f =>
                 $"{f.GetType().Name} {f.FunctionId} {f.Label} ({f.Descriptor}) enabled {f.Enabled} hidden {f.Hidden}"));
             Assert.Equal(new[] { false, false, true }, provider.GetAdvanceFunctionInfos(false).FunctionItems.Select(f => f.Enabled));
+        }
+
+        [Fact]
+        public void LoadsTheConfiguredFunctionInitializedWithTheAdaptor()
+        {
+            var provider = Initialize("FunctionsConfig.config", "HART", "0x0026", "0x0001", "1");
+            var adaptor = new HostAdaptor();
+
+            var function = Assert.IsType<DeviceFunction>(provider.GetAdvanceFunction(adaptor, "201"));
+            Assert.Same(adaptor, function.Adaptor);
+            Assert.Null(provider.GetAdvanceFunction(adaptor, "999"));
         }
 
         [Theory]

@@ -15,7 +15,7 @@ namespace FunctionProviderTests
         }
 
         // Function 1: revision list with spaces; 2: no revision; 3: Generic protocol with a
-        // GenericGeneric entry, V2/M2 unsupported; 4: V2/M2 supported on HART.
+        // Generic/Generic entry, V2/M2 unsupported; 4: V2/M2 supported on HART.
         private const string RulesFile = """
             <configuration>
               <configSections>
@@ -98,7 +98,7 @@ namespace FunctionProviderTests
         [InlineData("HART", "V1", "M1", "2", "1,2,3")]    // revision in a list with spaces
         [InlineData("HART", "V1", "M1", "4", "2,3")]      // revision not listed; no revision matches all
         [InlineData("PROFIBUS", "V1", "M1", "2", "3")]    // other protocol: only the Generic entry
-        [InlineData("HART", "V2", "M2", "1", "4")]        // unsupported though GenericGeneric supports it
+        [InlineData("HART", "V2", "M2", "1", "4")]        // unsupported though Generic/Generic supports it
         public void MatchesFunctionsByProtocolDeviceAndRevision(string protocol, string vendorId, string modelId, string revision, string functionIds)
         {
             var provider = Initialize(Write("Rules.config", RulesFile), protocol, vendorId, modelId, revision);

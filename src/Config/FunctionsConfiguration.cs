@@ -222,13 +222,13 @@ namespace Welbetor.IA.FunctionProvider.Config
         }
 
         /// <summary>
-        /// The key joins vendor and model with no separator, so vendor "1"/model "23" and vendor
-        /// "12"/model "3" both give "123" and collide. "GenericGeneric" is vendor and model both
-        /// "Generic".
+        /// The key joins vendor and model with a NUL character, which ids do not contain, so vendor
+        /// "1"/model "23" and vendor "12"/model "3" stay apart. "Generic\0Generic" is vendor and
+        /// model both "Generic".
         /// </summary>
         protected override object GetElementKey(ConfigurationElement element)
         {
-            return string.Format("{0}{1}", ((DeviceType)element).VendorId, ((DeviceType)element).ModelId);
+            return string.Format("{0}\0{1}", ((DeviceType)element).VendorId, ((DeviceType)element).ModelId);
         }
 
         public DeviceType this[int idx]
@@ -454,11 +454,11 @@ namespace Welbetor.IA.FunctionProvider.Config
             var valid = false;
             if (types != null)
             {
-                // A "GenericGeneric" entry replaces any vendor/model-specific entry, and only its
+                // A "Generic\0Generic" entry replaces any vendor/model-specific entry, and only its
                 // revision list is checked.
-                var type = types["GenericGeneric"];
+                var type = types["Generic\0Generic"];
                 if (type == null)
-                    type = types[string.Format("{0}{1}", vendorId, modelId)];
+                    type = types[string.Format("{0}\0{1}", vendorId, modelId)];
 
                 valid = CheckConfigByRevision(type, revision);
             }

@@ -340,8 +340,8 @@ namespace Welbetor.IA.FunctionProvider.Config
 
         /// <summary>
         /// Expands every function into one entry per protocol, supported vendor/model and listed
-        /// revision. Revision is optional, so an entry without it makes Split throw on null.
-        /// Revisions are not trimmed, so "1, 2" yields "1" and " 2".
+        /// revision. An entry without a revision yields one entry with an empty revision. Spaces are
+        /// removed as in the matcher, so "1, 2" yields "1" and "2".
         /// </summary>
         internal List<FunctionConfigInfo> GetAllFunctionInformation()
         {
@@ -355,7 +355,7 @@ namespace Welbetor.IA.FunctionProvider.Config
                     {
                         foreach (DeviceType supportedType in deviceType.SupportedTypes)
                         {
-                            var lstRevisions = supportedType.Revision.Split(',').ToList();
+                            var lstRevisions = supportedType.Revision.Replace(" ", "").Split(',').ToList();
                             foreach (var rev in lstRevisions)
                             {
                                 functionInfos.Add(new FunctionConfigInfo

@@ -287,22 +287,25 @@ namespace Welbetor.IA.FunctionProvider.Config
         internal void Initialize(string functionConfigFilePath)
         {
             var config = OpenDtmWorksConfiguration(functionConfigFilePath);
+            ConfigurationException parseError = null;
             if (config != null)
             {
                 try
                 {
                     // A malformed section leaves functionsConfig null, which the check below turns
-                    // into a FormatException.
+                    // into a FormatException caused by the parse error.
                     functionsConfig = (FunctionsConfigDetails)config.GetSection("FunctionsConfiguration");
                 }
-                catch (ConfigurationException)
+                catch (ConfigurationException e)
                 {
                     //If there are errors, the config will be empty
+                    functionsConfig = null;
+                    parseError = e;
                 }
             }
 
             if (functionsConfig == null)
-                throw new FormatException(string.Format("Wrong format: configuration file {0}", functionConfigFilePath));
+                throw new FormatException(string.Format("Wrong format: configuration file {0}", functionConfigFilePath), parseError);
         }
 
         /// <summary>

@@ -78,7 +78,7 @@ namespace Welbetor.IA.FunctionProvider.Config
         const string IS_HIDDEN = "isHidden";
         const string IS_COMMAND_FUNCTION = "isCommandFunction";
         const string ASSEMBLY_INFO = "AssemblyInfo";
-        const string SUPPORTED_DEVICE_TYPES = "DeviceTypesConfiguration";
+        const string DEVICE_TYPES_CONFIGURATION = "DeviceTypesConfiguration";
 
         [ConfigurationProperty(FUNCTION_ID, IsRequired = true, IsKey = true)]
         public string FunctionId
@@ -132,10 +132,10 @@ namespace Welbetor.IA.FunctionProvider.Config
             get { return (AssemblyInfo)base[ASSEMBLY_INFO]; }
         }
 
-        [ConfigurationProperty(SUPPORTED_DEVICE_TYPES, IsRequired = true)]
+        [ConfigurationProperty(DEVICE_TYPES_CONFIGURATION, IsRequired = true)]
         public DeviceTypesConfiguration DeviceTypesConfiguration
         {
-            get { return (DeviceTypesConfiguration)base[SUPPORTED_DEVICE_TYPES]; }
+            get { return (DeviceTypesConfiguration)base[DEVICE_TYPES_CONFIGURATION]; }
         }
     }
 

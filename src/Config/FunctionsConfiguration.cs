@@ -358,8 +358,7 @@ namespace Welbetor.IA.FunctionProvider.Config
                     {
                         foreach (DeviceType supportedType in deviceType.SupportedTypes)
                         {
-                            var lstRevisions = supportedType.Revision.Replace(" ", "").Split(',').ToList();
-                            foreach (var rev in lstRevisions)
+                            foreach (var rev in supportedType.Revision.Replace(" ", "").Split(','))
                             {
                                 functionInfos.Add(new FunctionConfigInfo
                                 {
